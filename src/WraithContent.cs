@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Landfall.TABS;
+using SLMA;
 using UnityEngine;
 
 namespace Wraith
