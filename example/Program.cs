@@ -16,8 +16,8 @@ namespace Example
             PluginLoader.LoadPlugins(Assembly.Load("Wraith"));
             // 内容数据库几帧之后才就绪，插件先轮询等待
             Host.Run(1f);
-            Console.WriteLine("[Host] 内容加载完成");
             Host.LoadContent();
+            Console.WriteLine("[Host] 内容数据库就绪（插件已等了 1 秒）");
             Host.Run(1f);
 
             Host.LoadScene();

@@ -131,7 +131,7 @@ namespace Landfall.TABS
             db.Prefabs["clothes"] = clothes;
             db.Prefabs["effects"] = effects;
 
-            var humanoid = new UnitBlueprint { Entity = new DatabaseEntity { Name = "Humanoid" }, UnitBase = Humanoid(), RightWeapon = weapons[1] };
+            var humanoid = new UnitBlueprint { Entity = new DatabaseEntity { Name = "Humanoid" }, UnitBase = Humanoid() };
             db.Units.Add(humanoid);
             db.Factions.Add(new Faction { Entity = new DatabaseEntity { Name = "Tribal" }, Units = new[] { humanoid } });
             return db;
