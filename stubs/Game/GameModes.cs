@@ -46,23 +46,27 @@ namespace Landfall.TABS.GameMode
 
     public abstract class BaseGameMode
     {
-        // 最终结算出的胜者与子文本
+        // 记下的胜者与子文本，以及胜利画面显示的
         public Team? Winner { get; private set; }
         public string WinText { get; private set; }
+        public Team? ShownWinner { get; private set; }
+        public string ShownText { get; private set; }
 
         public abstract void OnUnitDied(Unit unit);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DecideWinner(Team winningTeam, string subText)
         {
+            Winner = winningTeam;
+            WinText = subText;
             OnWinnerDecided(winningTeam, subText);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnWinnerDecided(Team winningTeam, string winSubText)
         {
-            Winner = winningTeam;
-            WinText = winSubText;
+            ShownWinner = winningTeam;
+            ShownText = winSubText;
         }
     }
 
