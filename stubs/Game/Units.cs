@@ -63,6 +63,9 @@ namespace Landfall.TABS
         public Rigidbody mainRig;
         public Transform head, torso, leftArm, rightArm, leftHand, rightHand, legLeft, legRight, footLeft, footRight;
 
+        // 副本有自己的输入状态
+        internal override void OnCloned() { input = new UnitInput { hasControl = input.hasControl }; }
+
         public bool Dead
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
