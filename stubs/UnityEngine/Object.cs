@@ -25,7 +25,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) { return !(a == b); }
         public override bool Equals(object o) { return o is Object x ? this == x : o == null && Gone(this); }
         public override int GetHashCode() { return id; }
-        public override string ToString() { return name; }
 
         internal Object CloneRaw()
         {
