@@ -1,4 +1,3 @@
-using System.Linq;
 using Landfall.TABS;
 using Landfall.TABS.AI;
 using Landfall.TABS.AI.Systems;
@@ -11,9 +10,7 @@ namespace Wraith.Tests
 {
     public class DefenseTests
     {
-        static UnitBlueprint Humanoid { get { return DM.ContentDatabase.Instance().GetAllUnitBlueprints().First(); } }
-
-        static Unit Enemy(float x) { return Host.Place(Humanoid, Team.Blue, new Vector3(x, 0f, 20f)); }
+        static Unit Enemy(float x) { return Host.Place(Plugin.Humanoid, Team.Blue, new Vector3(x, 0f, 20f)); }
 
         // 开战并等到首次扫描完成、空场的天降践踏落回原地，且上一次强制胜利的 2 秒已过
         static Unit Battle(out BaseGameMode mode)

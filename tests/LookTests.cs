@@ -19,7 +19,7 @@ namespace Wraith.Tests
         public void AttachAddsTheThreeComponentsOnceAndOnlyToOurUnits()
         {
             var ours = PlaceOurs();
-            var enemy = Host.Place(DM.ContentDatabase.Instance().GetAllUnitBlueprints().First(), Team.Blue, new Vector3(5f, 0f, 0f));
+            var enemy = Host.Place(Plugin.Humanoid, Team.Blue, new Vector3(5f, 0f, 0f));
             Host.Run(1.5f);
             Assert.Single(ours.GetComponentsInChildren<WraithBody>());
             Assert.Single(ours.GetComponentsInChildren<WraithOutline>());

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx;
+using Landfall.TABS;
 using StandIn;
 using UnityEngine;
 using Wraith;
@@ -31,6 +33,9 @@ namespace Wraith.Tests
                 Host.Run(1f);
             });
         }
+
+        // 游戏的基础人形，对面摆的都是它
+        public static UnitBlueprint Humanoid { get { return DM.ContentDatabase.Instance().GetAllUnitBlueprints().First(); } }
 
         // 新场景、部署期、相机就位
         public static void FreshScene()

@@ -14,9 +14,7 @@ namespace Wraith.Tests
         BaseGameMode mode;
         float started;
 
-        static UnitBlueprint Humanoid { get { return DM.ContentDatabase.Instance().GetAllUnitBlueprints().First(); } }
-
-        static Unit Enemy(float x, float z) { return Host.Place(Humanoid, Team.Blue, new Vector3(x, 0f, z)); }
+        static Unit Enemy(float x, float z) { return Host.Place(Plugin.Humanoid, Team.Blue, new Vector3(x, 0f, z)); }
 
         static Transform[] Named(string name) { return Object.FindObjectsOfType<Transform>().Where(t => t.name == name).ToArray(); }
 
