@@ -69,7 +69,7 @@ namespace Wraith.Tests
             var head = unit.data.head.GetComponent<Renderer>();
             head.enabled = true;
             unit.data.head.localScale = Vector3.one;
-            Host.Run(0.5f);
+            Host.Run(0.5f + Host.Frame);   // 每 0.5 秒重藏一次，再多一帧
             Assert.False(head.enabled);
             Assert.Equal(Vector3.zero, unit.data.head.localScale);
         }
