@@ -24,6 +24,8 @@ namespace Wraith
         private float rehideNext;
         private int eyesMade;
         private Material eyeMaterial;
+        // Paint 取得的每渲染器材质副本，销毁时一并释放
+        private readonly List<Material> painted = new List<Material>();
 
         private static Material handMat;
         private static Texture2D dotTex;
@@ -42,6 +44,11 @@ namespace Wraith
         void Start()
         {
             TryBuild();
+        }
+
+        void OnDestroy()
+        {
+            for (int i = 0; i < painted.Count; i++) if (painted[i] != null) Destroy(painted[i]);
         }
 
         void Update()
@@ -119,8 +126,9 @@ namespace Wraith
                 float n = Mathf.Clamp01((rr.bounds.center.y - minY) / (maxY - minY));
                 Color c = n < 0.5f ? Color.Lerp(Low, Mid, n * 2f) : Color.Lerp(Mid, High, (n - 0.5f) * 2f);
                 // materials returns copies for this renderer only, so other units sharing the
-                // asset keep their colour.
+                // asset keep their colour. The copies are kept and destroyed with this unit.
                 Material[] mats = rr.materials;
+                painted.AddRange(mats);
                 for (int mi = 0; mi < mats.Length; mi++)
                 {
                     Material m = mats[mi];

@@ -284,15 +284,13 @@ namespace Wraith
                 foreach (ApplyMapGroundMaterial gm in fx.GetComponentsInChildren<ApplyMapGroundMaterial>(true))
                     if (gm != null) { try { gm.enabled = false; } catch { } }
 
-                // Only one Explosion is zeroed: the root's, or else the first active one among the
-                // children.
-                Explosion ex = fx.GetComponent<Explosion>();
-                if (ex == null) ex = fx.GetComponentInChildren<Explosion>();
-                if (ex != null)
-                {
-                    try { ex.damage = 0f; } catch { }
-                    try { ex.force = 0f; } catch { }
-                }
+                // Every Explosion is zeroed, inactive children's too.
+                foreach (Explosion ex in fx.GetComponentsInChildren<Explosion>(true))
+                    if (ex != null)
+                    {
+                        try { ex.damage = 0f; } catch { }
+                        try { ex.force = 0f; } catch { }
+                    }
                 Object.Destroy(fx, Mathf.Max(0.5f, life));
             }
             catch { }

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's player loop and scene: the frame step, Awake/Start/Update/
-// LateUpdate, deferred Destroy, Instantiate and scene loading. Time moves only when a frame is stepped.
+// LateUpdate/OnDestroy, deferred Destroy, Instantiate and scene loading. Time moves only when a frame is stepped.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -77,6 +77,8 @@ namespace UnityEngine
             var go = obj as GameObject;
             if (go != null)
             {
+                // 和引擎一样：醒过的脚本在销毁时收到 OnDestroy
+                foreach (var c in go.components.ToArray()) { if (c is MonoBehaviour b && b.awoken) { Send(b, "OnDestroy"); } }
                 foreach (var child in go.transform.children.ToArray()) { Kill(child.gameObject); }
                 foreach (var c in go.components) { c.destroyed = true; }
                 if (go.transform.parent != null) { go.transform.parent.children.Remove(go.transform); }
