@@ -569,7 +569,7 @@ namespace Wraith
         public const string Plain = "HAHAHAHAHAHAHAHAHA";
 
         /// <summary>当前彩虹文本。</summary>
-        public static string Text => WHAT.的的了了.RainbowText(Plain, 0);
+        public static string Text => Rainbow.RainbowText(Plain, 0);
     }
 
     /// <summary>

@@ -174,7 +174,7 @@ namespace Wraith.Tests
         [Fact]
         public void RainbowTextColoursEachCharacterAndWraps()
         {
-            var tags = WHAT.的的了了.RainbowText("HAHAHAH", 0).Split("</color>", System.StringSplitOptions.RemoveEmptyEntries);
+            var tags = Rainbow.RainbowText("HAHAHAH", 0).Split("</color>", System.StringSplitOptions.RemoveEmptyEntries);
             Assert.Equal(7, tags.Length);
             Assert.Equal("<color=#FF0000>H", tags[0]);
             Assert.Equal("<color=#FFEB04>H", tags[2]);
@@ -182,7 +182,7 @@ namespace Wraith.Tests
             Assert.Equal("<color=#00FFFF>A", tags[5]);
             Assert.Equal("<color=#00BFFF>H", tags[6]);
             // 偏移让色相循环：第 2 个字符回到红色
-            Assert.StartsWith("<color=#00BFFF>H</color><color=#FF0000>A", WHAT.的的了了.RainbowText("HAHAHAH", 6));
+            Assert.StartsWith("<color=#00BFFF>H</color><color=#FF0000>A", Rainbow.RainbowText("HAHAHAH", 6));
         }
 
         [Fact]

@@ -2,9 +2,9 @@ using System.Linq;
 using System.Text;
 using UnityEngine;
 
-namespace WHAT
+namespace Wraith
 {
-        public static class 的的了了
+    public static class Rainbow
     {
         public static string RainbowText(string text, int offset)
         {
