@@ -406,8 +406,8 @@ namespace Wraith
         {
             var me = Ours;
             if (me == null || me.data == null) return;
-            Team enemy;
-            try { enemy = me.Team; } catch { return; }
+            Team myTeam;
+            try { myTeam = me.Team; } catch { return; }
 
             var all = UnityEngine.Object.FindObjectsOfType<Unit>();
             for (int i = 0; i < all.Length; i++)
@@ -416,7 +416,7 @@ namespace Wraith
                 if (u == null || u == me || u.data == null) continue;
                 bool otherTeam;
                 // Every unit whose team differs from Ours's is damaged and removed.
-                try { otherTeam = u.Team != enemy; }
+                try { otherTeam = u.Team != myTeam; }
                 catch { continue; }
                 if (!otherTeam) continue;
 

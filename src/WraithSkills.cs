@@ -234,8 +234,8 @@ namespace Wraith
             {
                 // SmoothStep eases in and out; at s = 0.5 the height is 0.5 * 9 = 4.5 m.
                 float s = Mathf.Clamp01((now - slamStart) / SlamRiseTime);
-                Vector3 similar = slamFrom + Vector3.up * (SlamHeight * Mathf.SmoothStep(0f, 1f, s));
-                MoveTo(me, similar);
+                Vector3 risePos = slamFrom + Vector3.up * (SlamHeight * Mathf.SmoothStep(0f, 1f, s));
+                MoveTo(me, risePos);
                 // The timer restarts so the fall measures its own 0.38 s from the top.
                 if (s >= 1f) { slamStart = now; slamPhase = Phase.Fall; }
                 return;
@@ -465,17 +465,17 @@ namespace Wraith
                 float a = Random.Range(0f, Mathf.PI * 2f);
                 // Spawns land on a horizontal ring 2 to 4 m from the caster at a random angle.
                 Vector3 sp = p + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * Random.Range(2f, 4f);
-                Unit made_ = null;
+                Unit spawned = null;
                 try
                 {
-                    bp.Spawn(sp, Quaternion.identity, team, ref made_, 1f, false, true, 0, null);
+                    bp.Spawn(sp, Quaternion.identity, team, ref spawned, 1f, false, true, 0, null);
                     // A spawn that yields no unit counts for nothing; the loop still makes only
                     // SummonCount attempts.
-                    if (made_ == null) continue;
+                    if (spawned == null) continue;
                     // WraithSummon removes the unit after its lifetime. The summons list lets
                     // Reset remove them earlier.
-                    made_.gameObject.AddComponent<WraithSummon>();
-                    summons.Add(made_);
+                    spawned.gameObject.AddComponent<WraithSummon>();
+                    summons.Add(spawned);
                     WraithFxLib.SpawnAny(SummonFx, sp, StompScale);
                     made++;
                 }
