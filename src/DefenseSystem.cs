@@ -445,9 +445,8 @@ namespace Wraith
             {
                 // When our team already won, the text is forcedText or "67". When another team
                 // won, the winner is replaced and the text is forcedText or "6767".
-                string actionText = forcedText != null ? forcedText : "67";
                 if (winningTeam == me.Team)
-                    text = actionText;       // 我方自己赢 = 真胜
+                    text = forcedText != null ? forcedText : "67";   // 我方自己赢 = 真胜
                 else
                 {
                     winningTeam = me.Team;

@@ -260,10 +260,7 @@ namespace Wraith
         private void ScatterEyes(GameObject src)
         {
             if (src == null) return;
-            Transform[][] lists = {
-                new Transform[]{ data.torso, data.leftArm, data.rightArm, data.leftHand, data.rightHand, data.legLeft, data.legRight, data.footLeft, data.footRight }
-            };
-            Transform[] ts = lists[0];
+            Transform[] ts = { data.torso, data.leftArm, data.rightArm, data.leftHand, data.rightHand, data.legLeft, data.legRight, data.footLeft, data.footRight };
             for (int ti = 0; ti < ts.Length; ti++)
             {
                 Transform t = ts[ti];

@@ -49,7 +49,7 @@ namespace Wraith
                             // The match is exact and case-sensitive. The first key in DictKeys
                             // order that holds the name wins, and values that are not GameObjects
                             // are skipped.
-                            if (!string.Equals(System.Convert.ToString(kv.Key), name, System.StringComparison.Ordinal)) continue;
+                            if (!string.Equals(kv.Key, name, System.StringComparison.Ordinal)) continue;
                             GameObject candidate = kv.Value as GameObject;
                             if (candidate == null) continue;
                             cache[name] = candidate;
