@@ -126,7 +126,7 @@ namespace Wraith
 
             try
             {
-                if (u.unitBlueprint.Entity != null && u.unitBlueprint.Entity.Name == "无头将领") return true;
+                if (u.unitBlueprint.Entity != null && u.unitBlueprint.Entity.Name == WraithContent.UnitName) return true;
             }
             catch { }
             return false;
